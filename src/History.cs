@@ -10,6 +10,18 @@ using System.Linq;
 namespace TalvaVio
 {
 /// <summary>
+/// Одно подключение. Свойства, а не поля: их показывает история в окне.
+/// </summary>
+public class Session
+{
+	public string Server { get; set; }
+	public string Route { get; set; }
+	public DateTime Start { get; set; }
+	public DateTime? End { get; set; }
+	public bool Broken { get; set; }
+}
+
+/// <summary>
 /// История подключений.
 /// </summary>
 public class History

@@ -227,7 +227,7 @@ public static class Lists
 		}
 	}
 
-	static bool Save(string path, byte[] data)
+	internal static bool Save(string path, byte[] data)
 	{
 		Directory.CreateDirectory(Path.GetDirectoryName(path));
 		// Identical content only refreshes the write time and returns false, so callers can tell

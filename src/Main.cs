@@ -61,6 +61,8 @@ namespace TalvaVio {
 		public Main(Application app) {
 			this.app = app;
 			settings = LoadSettings();
+			// Сразу на диск: номер устройства для подписок не должен меняться от запуска к запуску.
+			SaveSettings();
 			store = new Store(Path.Combine(folder, "servers"));
 			history = new History(Path.Combine(folder, "history"));
 

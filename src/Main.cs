@@ -400,7 +400,11 @@ namespace TalvaVio {
 			p.BeginErrorReadLine();
 			p.BeginOutputReadLine();
 			for (var i = 0; i < 150; i++) {
-				if (p.HasExited) throw new IOException("ядро остановилось: " + lastLine);
+				if (p.HasExited) {
+					// дочитывает вывод, чтобы последняя строка была последней
+					p.WaitForExit();
+					throw new IOException("ядро остановилось: " + lastLine);
+				}
 				try {
 					using (var c = new TcpClient()) c.Connect(IPAddress.Loopback, port);
 					return p;
@@ -415,6 +419,7 @@ namespace TalvaVio {
 		void Exited(Process p) {
 			// Ядро, остановленное программой, уже не текущее.
 			if (p != core) return;
+			p.WaitForExit();
 			Stop(true);
 			Say("Ядро остановилось: " + lastLine);
 		}

@@ -440,9 +440,9 @@ namespace TalvaVio {
 				used = null;
 				pings.Clear();
 				Fill();
+				ShowHistory();
 			}
 			ShowState();
-			ShowHistory();
 		}
 
 		void Restart() {

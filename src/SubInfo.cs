@@ -31,8 +31,10 @@ namespace TalvaVio {
 			if (values.ContainsKey("upload") || values.ContainsKey("download") || total > 0)
 				info.Traffic = Gb(up + down) + (total > 0 ? " из " + Gb(total) : "") + " ГБ";
 			if (total > 0) info.Share = Math.Min(1, (double)(up + down) / total);
-			if (expire > 0) {
-				var end = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(expire).ToLocalTime();
+			var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			// срок за пределами календаря (бывает в миллисекундах) — как без срока, а не ошибка загрузки
+			if (expire > 0 && expire < (DateTime.MaxValue - epoch).TotalSeconds) {
+				var end = epoch.AddSeconds(expire).ToLocalTime();
 				info.Line = (end > DateTime.Now ? "Оплачено до " : "Подписка закончилась ") + end.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
 			}
 			return info;

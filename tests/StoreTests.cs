@@ -79,6 +79,11 @@ namespace TalvaVio.Tests {
 			Assert.StartsWith("Подписка закончилась ", ended.Line);
 			Assert.Equal("", ended.Title);
 
+			// an expire past the calendar (some panels send milliseconds) is no expiry, not a failed download
+			headers["subscription-userinfo"] = "upload=0; download=2147483648; expire=1735689600000";
+			var odd = SubInfo.FromHeaders(headers);
+			Assert.Equal(new[] { "2 ГБ", "" }, new[] { odd.Traffic, odd.Line });
+
 			var silent = SubInfo.FromHeaders(new WebHeaderCollection());
 			Assert.Equal(new[] { "", "", "", "", "" }, new[] { silent.Title, silent.Traffic, silent.Line, silent.Announce, silent.Support });
 		}

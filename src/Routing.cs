@@ -129,7 +129,8 @@ public static class Lists
 		string[] slash = text.Split('/');
 		IPAddress ip;
 		int bits;
-		return slash.Length == 2 && IPAddress.TryParse(slash[0], out ip) && int.TryParse(slash[1], out bits)
+		// TryParse also takes "[2001:db8::1]:443", which sing-box refuses in ip_cidr.
+		return slash.Length == 2 && slash[0].IndexOf('[') < 0 && IPAddress.TryParse(slash[0], out ip) && int.TryParse(slash[1], out bits)
 			&& bits >= 8 && bits <= (ip.AddressFamily == AddressFamily.InterNetworkV6 ? 128 : 32);
 	}
 

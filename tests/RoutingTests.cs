@@ -59,6 +59,7 @@ namespace TalvaVio.Tests {
 			Assert.Equal("2001:db8::/32", Lists.Entry("2001:db8::/32"));
 			Assert.Equal("::1/128", Lists.Entry("::1"));
 			Assert.Null(Lists.Entry("10.0.0.0/4"));
+			Assert.Null(Lists.Entry("[2001:db8::1]:443"));
 			Assert.Null(Lists.Entry("localhost"));
 			Assert.Null(Lists.Entry("bad domain.com"));
 			Assert.Equal("sub.example.com", Lists.Domain("*.sub.example.com."));

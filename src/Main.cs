@@ -272,12 +272,15 @@ namespace TalvaVio {
 
 		async void Refresh(string url) {
 			Subscription.Result result;
+			var known = settings.Subscriptions.Contains(url);
 			try {
 				result = await Task.Run(() => Subscription.Download(url, settings.Device, Environment.OSVersion.Version.ToString(), Environment.MachineName));
 			} catch (Exception e) {
 				Say("Подписка " + Host(url) + " не загрузилась: " + e.Message);
 				return;
 			}
+			// Подписку удалили, пока она скачивалась: её серверы не возвращаются.
+			if (known && !settings.Subscriptions.Contains(url)) return;
 			infos[url] = result.Info;
 			var links = Links.FromSubscription(result.Body);
 			Say(links.Count == 0 ? "В подписке " + Host(url) + " нет серверов." : Report(store.Import(url, links)));

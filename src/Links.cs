@@ -120,14 +120,14 @@ namespace TalvaVio {
 				return null;   // tcp без своих параметров — это и есть умолчание transport-а
 			case "ws":
 				t["type"] = "ws";
-				int ewb;
+				int early;
 				// A path like "/ws?ed=2048" carries the early-data size: it is cut off the path
 				// and becomes max_early_data=2048. If the number does not parse, the path stays as
 				// it is.
-				var edI = path.IndexOf("?ed=", StringComparison.Ordinal);
-				if (edI >= 0 && int.TryParse(path.Substring(edI + 4), out ewb)) {
-					path = path.Substring(0, edI);
-					t["max_early_data"] = ewb;
+				var ed = path.IndexOf("?ed=", StringComparison.Ordinal);
+				if (ed >= 0 && int.TryParse(path.Substring(ed + 4), out early)) {
+					path = path.Substring(0, ed);
+					t["max_early_data"] = early;
 					t["early_data_header_name"] = "Sec-WebSocket-Protocol";
 				}
 				if (host != "") t["headers"] = new Dictionary<string, object> { { "Host", host } };
@@ -192,7 +192,7 @@ namespace TalvaVio {
 			object x;
 			var xmux = new Dictionary<string, object>();
 			if (e.TryGetValue("xmux", out x) && x is IDictionary<string, object>)
-				Rename(((IDictionary<string, object>)x), XmuxNames, xmux);
+				Rename((IDictionary<string, object>)x, XmuxNames, xmux);
 			if (xmux.Count > 0) transport["xmux"] = xmux;
 		}
 

@@ -185,15 +185,15 @@ public static class Lists
 		if (vpnProxy != null)
 			tries.AddRange(urls.Select(u => new { Url = u, Proxy = vpnProxy }));
 		Exception last = null;
-		foreach (var spot in tries)
+		foreach (var attempt in tries)
 		{
 			try
 			{
-				HttpWebRequest req = (HttpWebRequest)WebRequest.Create(spot.Url);
+				HttpWebRequest req = (HttpWebRequest)WebRequest.Create(attempt.Url);
 				req.UserAgent = "TelveZa";
 				req.Timeout = 12000;
-				if (spot.Proxy != null)
-					req.Proxy = new WebProxy(spot.Proxy);
+				if (attempt.Proxy != null)
+					req.Proxy = new WebProxy(attempt.Proxy);
 				// The first try that reads and passes accept ends the loop. Exceptions other than
 				// WebException or IOException propagate at once.
 				return accept(ReadBytes(req, 20 * 1024 * 1024));
@@ -274,9 +274,9 @@ public static class Lists
 		{
 			return null;
 		}
-		string[] label = text.Split('.');
+		string[] labels = text.Split('.');
 		IPAddress ip;
-		bool valid = label.Length > 1 && !IPAddress.TryParse(text, out ip) && label.All(l =>
+		bool valid = labels.Length > 1 && !IPAddress.TryParse(text, out ip) && labels.All(l =>
 			l.Length > 0 && l.All(c => c >= 'a' && c <= 'z' || c >= '0' && c <= '9' || c == '-' || c == '_'));
 		return valid ? text : null;
 	}
@@ -333,12 +333,11 @@ public static class Lists
 			rules.Add(new Dictionary<string, object> { { "domain_suffix", names }, { "outbound", "proxy" } });
 		if (nets.Length > 0)
 			rules.Add(new Dictionary<string, object> { { "ip_cidr", nets }, { "outbound", "proxy" } });
-		List<string> telegram;
 		if (got.Contains(TelegramIp))
 		{
 			// Telegram subnets are read from the text file on every build and go into an inline
 			// ip_cidr rule, not a rule set.
-			telegram = Cidrs(File.ReadAllText(PathOf(r.Folder, TelegramIp)));
+			List<string> telegram = Cidrs(File.ReadAllText(PathOf(r.Folder, TelegramIp)));
 			if (telegram.Count > 0)
 				rules.Add(new Dictionary<string, object> { { "ip_cidr", telegram.ToArray() }, { "outbound", "proxy" } });
 		}

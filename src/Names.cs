@@ -36,7 +36,6 @@ public static class Names
 	/// </summary>
 	public static string Split(string name, out string country)
 	{
-		string flag = "";
 		country = "";
 		StringBuilder rest = new StringBuilder();
 		StringBuilder code = new StringBuilder();
@@ -57,9 +56,9 @@ public static class Names
 				rest.Append(name[i]);
 		}
 		string[] words = rest.ToString().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-		flag = string.Join(" ", words);
+		string title = string.Join(" ", words);
 		// A name made only of flags keeps its original text instead of becoming empty.
-		return flag == "" ? name : flag;
+		return title == "" ? name : title;
 	}
 }
 }

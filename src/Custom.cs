@@ -376,10 +376,10 @@ namespace TalvaVio {
                                 System.Drawing.Drawing2D.LineCap.Round;
                             // The cross arms run from 31% to 69% of the size, which keeps them
                             // inside the ring.
-                            var far = size * 0.31f;
-                            var near_ = size - far;
-                            g.DrawLine(cross, far, far, near_, near_);
-                            g.DrawLine(cross, near_, far, far, near_);
+                            var start = size * 0.31f;
+                            var end = size - start;
+                            g.DrawLine(cross, start, start, end, end);
+                            g.DrawLine(cross, end, start, start, end);
                         }
                     }
                 }
